@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace telvidex
 {
@@ -506,6 +507,7 @@ namespace telvidex
       TCAT,
       IDCAT,
       FNMT,
+      ACCV,
       UNKNOWN
     }
 

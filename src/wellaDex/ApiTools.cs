@@ -60,6 +60,12 @@ namespace wellaDex
     }
   }
 
-  
+  public class ApiResponse
+  {
+    public bool StatusCode { get; set; }
+    public HttpResponseMessage ObjectResponse { get; set; }
+    public bool isException { get; set; }
+    public string ExceptionMessage { get; set; }
+  }
 
 }
