@@ -1,0 +1,72 @@
+#!/usr/bin/env bash
+# Stand-in PKI: issues the demo user certificates from the stand-in CAs in this folder into Mono's
+# user store ("My", with "MY" linked to it), private keys included, and records each CA's issued
+# and revoked serials (openssl ca's index.txt) in $WELLADEX_PKI_DB, where the stand-in OCSP
+# responder (stubs/server) reads them. Does nothing when every recorded certificate is still in
+# the store; otherwise starts the records afresh.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+db=${WELLADEX_PKI_DB:-${XDG_DATA_HOME:-$HOME/.local/share}/wellaDex-pki}
+store=$HOME/.config/.mono/certs
+
+if [ -f "$db/issued" ]; then
+  missing=0
+  while read -r name file; do [ -f "$store/My/$file" ] || missing=1; done < "$db/issued"
+  [ $missing = 0 ] && { echo "demo certificates already in the store"; exit 0; }
+  while read -r name file; do rm -f "$store/My/$file"; done < "$db/issued"
+fi
+
+rm -rf "$db"; mkdir -p "$db" "$store/My"
+[ -e "$store/MY" ] || ln -s My "$store/MY"
+for ca in "$here"/*/; do
+  ca=$(basename "$ca"); mkdir -p "$db/$ca"; touch "$db/$ca/index.txt"; echo 1000 > "$db/$ca/serial"
+done
+
+# issue NAME CA SUBJECT [openssl ca options]: key and certificate (no extensions) into the store.
+issue() {
+  local name=$1 ca=$2 subject=$3; shift 3
+  local out=$db/certs/$name; mkdir -p "$db/certs"
+  cat > "$db/ca.cnf" <<CNF
+[ca]
+default_ca = stand_in
+[stand_in]
+database = $db/$ca/index.txt
+serial = $db/$ca/serial
+new_certs_dir = $db/certs
+certificate = $here/$ca/ca.crt
+private_key = $here/$ca/ca.key
+default_md = sha256
+default_days = 1825
+policy = any
+preserve = yes
+unique_subject = no
+[any]
+countryName = optional
+givenName = optional
+surname = optional
+serialNumber = optional
+organizationName = optional
+commonName = supplied
+CNF
+  openssl req -new -newkey rsa:2048 -nodes -utf8 -keyout "$out.key" -out "$out.csr" -subj "$subject" 2>/dev/null
+  openssl ca -batch -notext -utf8 -config "$db/ca.cnf" -in "$out.csr" -out "$out.crt" "$@" 2>/dev/null
+  openssl pkcs12 -export -in "$out.crt" -inkey "$out.key" -out "$out.p12" -passout pass:demo \
+    -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
+  certmgr -importKey -c -p demo My "$out.p12" >/dev/null
+  local before; before=$(ls "$store/My")
+  certmgr -add -c My "$out.crt" >/dev/null
+  echo "$name $(ls "$store/My" | grep -vxF "$before")" >> "$db/issued"
+}
+
+issue valid ec-sectorpublic "/C=ES/GN=Jordi/SN=Puig Soler/serialNumber=IDCES-12345678Z/CN=JORDI PUIG SOLER"
+issue revoked ec-ciutadania "/C=ES/GN=Marta/SN=Roca Vidal/serialNumber=IDCES-87654321X/CN=MARTA ROCA VIDAL"
+openssl ca -batch -config "$db/ca.cnf" -revoke "$db/certs/revoked.crt" -crl_reason keyCompromise 2>/dev/null
+issue notyetvalid ec-sectorpublic "/C=ES/GN=Anna/SN=Serra Pla/serialNumber=IDCES-22222222J/CN=ANNA SERRA PLA" \
+  -startdate 20350101000000Z -enddate 20400101000000Z
+issue idcat ec-idcat "/C=ES/GN=Lluis/SN=Coll Rius/serialNumber=IDCES-33333333P/CN=LLUIS COLL RIUS"
+issue dnie-firma ac-dnie-001 "/C=ES/GN=JORDI/SN=PUIG/serialNumber=12345678Z/CN=PUIG SOLER JORDI (FIRMA)"
+issue dnie-autenticacion ac-dnie-001 "/C=ES/GN=JORDI/SN=PUIG/serialNumber=12345678Z/CN=PUIG SOLER JORDI (AUTENTICACIÓN)"
+# Unknown to OCSP: its serial is taken off the CA's records once issued.
+issue unknown ec-sectorpublic "/C=ES/GN=Pere/SN=Font Mas/serialNumber=IDCES-11111111H/CN=PERE FONT MAS"
+sed -i '$d' "$db/ec-sectorpublic/index.txt"
+echo "demo certificates issued into the store; records in $db"
