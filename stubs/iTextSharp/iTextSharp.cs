@@ -77,20 +77,22 @@ namespace iTextSharp.text.pdf
     public class PdfStamper : IDisposable
     {
         readonly Core.PdfStamper stamper;
+        readonly Stream output;
 
-        PdfStamper(Core.PdfStamper stamper)
+        PdfStamper(Core.PdfStamper stamper, Stream output)
         {
             this.stamper = stamper;
+            this.output = output;
         }
 
         public static PdfStamper CreateSignature(PdfReader reader, Stream os, char pdfVersion, string tempFile, bool append)
         {
-            return new PdfStamper(Core.PdfStamper.CreateSignature(reader, os, pdfVersion, tempFile, append));
+            return new PdfStamper(Core.PdfStamper.CreateSignature(reader, os, pdfVersion, tempFile, append), os);
         }
 
         public PdfSignatureAppearance SignatureAppearance
         {
-            get { return new PdfSignatureAppearance(stamper.SignatureAppearance); }
+            get { return new PdfSignatureAppearance(stamper.SignatureAppearance, output); }
         }
 
         public void Dispose()
@@ -107,10 +109,12 @@ namespace iTextSharp.text.pdf
         }
 
         internal readonly Core.PdfSignatureAppearance appearance;
+        internal readonly Stream output;
 
-        internal PdfSignatureAppearance(Core.PdfSignatureAppearance appearance)
+        internal PdfSignatureAppearance(Core.PdfSignatureAppearance appearance, Stream output)
         {
             this.appearance = appearance;
+            this.output = output;
         }
 
         public RenderingMode SignatureRenderingMode
@@ -144,6 +148,8 @@ namespace iTextSharp.text.pdf.security
         public static void SignDetached(PdfSignatureAppearance sap, IExternalSignature externalSignature, ICollection<X509Certificate> chain, ICollection<CoreSecurity.ICrlClient> crlList, Core.IOcspClient ocspClient, Core.ITsaClient tsaClient, int estimatedSize, CryptoStandard sigtype)
         {
             CoreSecurity.MakeSignature.SignDetached(sap.appearance, externalSignature, chain, crlList, ocspClient, tsaClient, estimatedSize, (CoreSecurity.CryptoStandard)sigtype);
+            // iTextSharp 5 closes the signed document's output stream here; the package leaves it open.
+            sap.output.Close();
         }
     }
 }

@@ -44,7 +44,7 @@ namespace wellaDex.Tests
         {
             for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
             {
-                if (Directory.Exists(Path.Combine(dir.FullName, path))) return Path.Combine(dir.FullName, path);
+                if (Directory.Exists(Path.Combine(dir.FullName, path)) || File.Exists(Path.Combine(dir.FullName, path))) return Path.Combine(dir.FullName, path);
             }
             throw new DirectoryNotFoundException(path);
         }
