@@ -51,7 +51,9 @@ namespace telvidex
         /// </summary>
         public bool Autenticar(byte[] reto)
         {
-            return ComprobarRetoFirmado(FirmarReto(reto), reto, ModuloCriptografico.ObtenerCertificadoDNIe("AUTENTICACIÓN"));
+            X509Certificate2 certificado = ModuloCriptografico.ObtenerCertificadoDNIe("AUTENTICACIÓN");
+
+            return ComprobarRetoFirmado(firma.Firmar(reto, certificado), reto, certificado);
         }
     }
 }
