@@ -613,6 +613,7 @@ namespace telvidex
         BufferedStream bs = new BufferedStream(s);
 
         OcspResp resp = new OcspResp(bs);
+        httpResp.Close();
 
         // Status 0 is a successful OCSP response; any other status falls through to Invalid.
         if (resp.Status == 0)
@@ -739,6 +740,7 @@ namespace telvidex
         BufferedStream bs = new BufferedStream(s);
 
         OcspResp resp = new OcspResp(bs);
+        httpResp.Close();
 
         if (resp.Status == 0)
         {

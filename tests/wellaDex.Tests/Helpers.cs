@@ -32,9 +32,6 @@ namespace wellaDex.Tests
                     server = new Server(18089, Repo("stubs/pki"));
                     server.Start();
                     WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:18089");
-                    // The OCSP calls never close their responses: one run of the program makes one,
-                    // the tests many, past the default two connections to the proxy.
-                    ServicePointManager.DefaultConnectionLimit = 100;
                 }
                 return server;
             }
