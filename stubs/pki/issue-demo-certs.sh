@@ -2,8 +2,8 @@
 # Stand-in PKI: issues the demo user certificates from the stand-in CAs in this folder into Mono's
 # user store ("My", with "MY" linked to it), private keys included, and records each CA's issued
 # and revoked serials (openssl ca's index.txt) in $WELLADEX_PKI_DB, where the stand-in OCSP
-# responder (stubs/server) reads them. Does nothing when every recorded certificate is still in
-# the store; otherwise starts the records afresh.
+# responder (stubs/server) reads them. Does nothing when this same script issued every recorded
+# certificate still in the store; otherwise starts the records afresh.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 db=${WELLADEX_PKI_DB:-${XDG_DATA_HOME:-$HOME/.local/share}/wellaDex-pki}
@@ -12,15 +12,23 @@ store=$HOME/.config/.mono/certs
 if [ -f "$db/issued" ]; then
   missing=0
   while read -r name file; do [ -f "$store/My/$file" ] || missing=1; done < "$db/issued"
+  cmp -s "$0" "$db/issued-by" || missing=1
   [ $missing = 0 ] && { echo "demo certificates already in the store"; exit 0; }
   while read -r name file; do rm -f "$store/My/$file"; done < "$db/issued"
 fi
 
-rm -rf "$db"; mkdir -p "$db" "$store/My"
+rm -rf "$db"; mkdir -p "$db" "$store/My"; cp "$0" "$db/issued-by"
 [ -e "$store/MY" ] || ln -s My "$store/MY"
 for ca in "$here"/*/; do
   ca=$(basename "$ca"); mkdir -p "$db/$ca"; touch "$db/$ca/index.txt"; echo 1000 > "$db/$ca/serial"
 done
+
+# Mono re-encodes a private key with D at the modulus's width and DP, DQ, InverseQ at P's, and then
+# loses a key where that width gives a leading zero byte: such keys are generated again.
+good_key() {
+  openssl rsa -in "$1" -traditional -outform DER 2>/dev/null | openssl asn1parse -inform DER |
+    awk -F: '/INTEGER/ { l[++n] = length($NF) } END { exit !(l[4] == l[2] && l[7] == l[5] && l[8] == l[5] && l[9] == l[5]) }'
+}
 
 # issue NAME CA SUBJECT [openssl ca options]: key and certificate (no extensions) into the store.
 issue() {
@@ -48,7 +56,8 @@ serialNumber = optional
 organizationName = optional
 commonName = supplied
 CNF
-  openssl req -new -newkey rsa:2048 -nodes -utf8 -keyout "$out.key" -out "$out.csr" -subj "$subject" 2>/dev/null
+  until [ -f "$out.key" ] && good_key "$out.key"; do openssl genrsa -out "$out.key" 2048 2>/dev/null; done
+  openssl req -new -key "$out.key" -utf8 -out "$out.csr" -subj "$subject" 2>/dev/null
   openssl ca -batch -notext -utf8 -config "$db/ca.cnf" -in "$out.csr" -out "$out.crt" "$@" 2>/dev/null
   openssl pkcs12 -export -in "$out.crt" -inkey "$out.key" -out "$out.p12" -passout pass:demo \
     -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
