@@ -46,19 +46,22 @@ private_key = $here/$ca/ca.key
 default_md = sha256
 default_days = 1825
 policy = any
-preserve = yes
 unique_subject = no
 [any]
 countryName = optional
 givenName = optional
 surname = optional
 serialNumber = optional
+title = optional
+organizationalUnitName = optional
+localityName = optional
+emailAddress = optional
 organizationName = optional
 commonName = supplied
 CNF
   until [ -f "$out.key" ] && good_key "$out.key"; do openssl genrsa -out "$out.key" 2048 2>/dev/null; done
   openssl req -new -key "$out.key" -utf8 -out "$out.csr" -subj "$subject" 2>/dev/null
-  openssl ca -batch -notext -utf8 -config "$db/ca.cnf" -in "$out.csr" -out "$out.crt" "$@" 2>/dev/null
+  openssl ca -batch -notext -utf8 -preserveDN -config "$db/ca.cnf" -in "$out.csr" -out "$out.crt" "$@" 2>/dev/null
   openssl pkcs12 -export -in "$out.crt" -inkey "$out.key" -out "$out.p12" -passout pass:demo \
     -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
   certmgr -importKey -c -p demo My "$out.p12" >/dev/null
@@ -67,7 +70,9 @@ CNF
   echo "$name $(ls "$store/My" | grep -vxF "$before")" >> "$db/issued"
 }
 
-issue valid ec-sectorpublic "/C=ES/GN=Jordi/SN=Puig Soler/serialNumber=IDCES-12345678Z/CN=JORDI PUIG SOLER"
+# The T-CAT subject, read by position (CN, SERIALNUMBER, T, G, SN, three others, O, C).
+issue valid ec-sectorpublic "/C=ES/O=Ajuntament de Girona/emailAddress=jpuig@girona.cat/L=Girona/OU=Serveis Informatics\
+/SN=Puig Soler/GN=Jordi/title=Tecnic de sistemes/serialNumber=IDCES-12345678Z/CN=JORDI PUIG SOLER"
 issue revoked ec-ciutadania "/C=ES/GN=Marta/SN=Roca Vidal/serialNumber=IDCES-87654321X/CN=MARTA ROCA VIDAL"
 openssl ca -batch -config "$db/ca.cnf" -revoke "$db/certs/revoked.crt" -crl_reason keyCompromise 2>/dev/null
 issue notyetvalid ec-sectorpublic "/C=ES/GN=Anna/SN=Serra Pla/serialNumber=IDCES-22222222J/CN=ANNA SERRA PLA" \

@@ -61,6 +61,24 @@ namespace wellaDex.Tests
         }
     }
 
+    public class HolderDataTests
+    {
+        [Fact]
+        public void TcatSubjectGivesHolderData()
+        {
+            var sign = new DigitalSign();
+            Assert.Throws<ArgumentNullException>(() => sign.ObtenerNombre());
+
+            sign.certificado = StandIn.Demo("JORDI PUIG SOLER");
+
+            Assert.Equal("Jordi", sign.ObtenerNombre());
+            Assert.Equal("Puig Soler", sign.ObtenerApellidos().Trim());
+            Assert.Equal("IDCES-12345678Z", sign.ObtenerNIF());
+            Assert.Equal("Tecnic de sistemes", sign.ObtenerCargo());
+            Assert.Equal("Ajuntament de Girona", sign.ObtenerEmpresa());
+        }
+    }
+
     public class CardTests
     {
         const string DnieAtr = "3B7F380000006A444E496510024C340113039000";
