@@ -77,7 +77,7 @@ namespace telvidex
             }
             else
             {
-                return parts[4].Replace("SN=", "");
+                return parts[4].Replace("SN=", "").TrimStart();
             }
         }
 

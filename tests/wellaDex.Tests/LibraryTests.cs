@@ -72,7 +72,7 @@ namespace wellaDex.Tests
             sign.certificado = StandIn.Demo("JORDI PUIG SOLER");
 
             Assert.Equal("Jordi", sign.ObtenerNombre());
-            Assert.Equal("Puig Soler", sign.ObtenerApellidos().Trim());
+            Assert.Equal("Puig Soler", sign.ObtenerApellidos());
             Assert.Equal("IDCES-12345678Z", sign.ObtenerNIF());
             Assert.Equal("Tecnic de sistemes", sign.ObtenerCargo());
             Assert.Equal("Ajuntament de Girona", sign.ObtenerEmpresa());
