@@ -54,6 +54,8 @@ namespace wellaDex
       
         bool ManagerStoreCertificates()
         {
+            hasCertificate = false;
+
             DigitalSign eSing = new DigitalSign();
 
             X509Store storeUSed = new X509Store("MY", StoreLocation.CurrentUser);
@@ -138,7 +140,7 @@ namespace wellaDex
                             case OCSPStatus.Good:
                                 result = getDataFromCert(eSing, cert, dni);
 
-                                hasCertificate = true;
+                                hasCertificate = result.result;
                                 break;
                             case OCSPStatus.Revoked:
                                 MessageBox.Show("Certificat Revocat", "Validació de certificat",
@@ -209,7 +211,7 @@ namespace wellaDex
                 string[] arrayValue = keyValue.Split('=');
 
                 if (arrayValue.Length > 1)
-                    subDictionary.Add(arrayValue[0].ToUpper().Trim(), arrayValue[1]);
+                    subDictionary[arrayValue[0].ToUpper().Trim()] = arrayValue[1];
             }
 
 
@@ -220,7 +222,8 @@ namespace wellaDex
             {
                 string[] arrayValue = keyValue.Split('=');
 
-                subIssuerDictionary.Add(arrayValue[0].ToUpper().Trim(), arrayValue[1]);
+                if (arrayValue.Length > 1)
+                    subIssuerDictionary[arrayValue[0].ToUpper().Trim()] = arrayValue[1];
             }
 
             string subDni =

@@ -80,6 +80,9 @@ issue notyetvalid ec-sectorpublic "/C=ES/GN=Anna/SN=Serra Pla/serialNumber=IDCES
 issue idcat ec-idcat "/C=ES/GN=Lluis/SN=Coll Rius/serialNumber=IDCES-33333333P/CN=LLUIS COLL RIUS"
 issue dnie-firma ac-dnie-001 "/C=ES/GN=JORDI/SN=PUIG/serialNumber=12345678Z/CN=PUIG SOLER JORDI (FIRMA)"
 issue dnie-autenticacion ac-dnie-001 "/C=ES/GN=JORDI/SN=PUIG/serialNumber=12345678Z/CN=PUIG SOLER JORDI (AUTENTICACIÓN)"
+# Repeated name parts: two OUs in the subject; and in the issuer, as EC-Ciutadania's name has them.
+issue repeatedou ec-sectorpublic "/C=ES/OU=Serveis Informatics/OU=Suport/GN=Oriol/SN=Vidal Ferrer/serialNumber=IDCES-55555555K/CN=ORIOL VIDAL FERRER"
+issue ciutadania ec-ciutadania "/C=ES/GN=Nuria/SN=Bosch Grau/serialNumber=IDCES-44444444A/CN=NURIA BOSCH GRAU"
 # Unknown to OCSP: its serial is taken off the CA's records once issued.
 issue unknown ec-sectorpublic "/C=ES/GN=Pere/SN=Font Mas/serialNumber=IDCES-11111111H/CN=PERE FONT MAS"
 sed -i '$d' "$db/ec-sectorpublic/index.txt"

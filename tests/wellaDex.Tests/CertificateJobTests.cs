@@ -37,16 +37,36 @@ namespace wellaDex.Tests
         }
 
         [Theory]
-        [InlineData("MARTA ROCA VIDAL", "Certificat Revocat", false)]
-        [InlineData("PERE FONT MAS", "Certificat Desconegut.", false)]
-        [InlineData("ANNA SERRA PLA", "Certificat Vàlid a partir de (", true)]
-        [InlineData("LLUIS COLL RIUS", "", false)]
-        public void RejectedCertificateShowsItsMessage(string commonName, string message, bool sendVisible)
+        [InlineData("ORIOL VIDAL FERRER", "55555555K")]
+        [InlineData("NURIA BOSCH GRAU", "44444444A")]
+        public void RepeatedSubjectOrIssuerPartsAreRead(string commonName, string nif)
+        {
+            var form = SelectCertificate(commonName, out var dialogs);
+
+            Assert.Equal("Dades del certificat recuperades (" + nif + ")", Ui.Find<Label>(form, "lblInfo").Text);
+            Assert.True(Ui.Find<Button>(form, "btnSend").Visible);
+        }
+
+        [Fact]
+        public void RejectedSecondSelectionHidesSend()
+        {
+            var form = SelectCertificate("JORDI PUIG SOLER", out var dialogs);
+            Ui.Run(() => Ui.Find<Button>(form, "btnSelCertificate").PerformClick(), Ui.Pick("LLUIS COLL RIUS"));
+
+            Assert.False(Ui.Find<Button>(form, "btnSend").Visible);
+        }
+
+        [Theory]
+        [InlineData("MARTA ROCA VIDAL", "Certificat Revocat")]
+        [InlineData("PERE FONT MAS", "Certificat Desconegut.")]
+        [InlineData("ANNA SERRA PLA", "Certificat Vàlid a partir de (")]
+        [InlineData("LLUIS COLL RIUS", "")]
+        public void RejectedCertificateShowsItsMessage(string commonName, string message)
         {
             var form = SelectCertificate(commonName, out var dialogs);
 
             Assert.True((Ui.Find<Label>(form, "lblInfo").Text ?? "").StartsWith(message), string.Join(";", dialogs));
-            Assert.Equal(sendVisible, Ui.Find<Button>(form, "btnSend").Visible);
+            Assert.False(Ui.Find<Button>(form, "btnSend").Visible);
             Assert.NotEqual("Dades del certificat recuperades (12345678Z)", Ui.Find<Label>(form, "lblInfo").Text);
             if (message != "")
             {
