@@ -22,7 +22,7 @@ namespace wellaDex
 
         uri = ConfigurationManager.AppSettings.Get("api_uri");
 
-        HttpClient objClient = new HttpClient();
+        using HttpClient objClient = new HttpClient();
         HttpResponseMessage response = new HttpResponseMessage();
         HttpRequestMessage msg = new HttpRequestMessage();
 
@@ -30,9 +30,9 @@ namespace wellaDex
                   uri);
         HttpContent hc = new StringContent(requestJson, Encoding.UTF8, "application/x-www-form-urlencoded");
 
-        response = objClient.PostAsync(uri, hc).Result;
+        response = await objClient.PostAsync(uri, hc);
 
-        String tgresult = response.Content.ReadAsStringAsync().Result;
+        String tgresult = await response.Content.ReadAsStringAsync();
 
         if (response.StatusCode == System.Net.HttpStatusCode.OK)
         {

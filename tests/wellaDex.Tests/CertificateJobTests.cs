@@ -97,6 +97,7 @@ namespace wellaDex.Tests
                 Assert.True(down.isException);
                 Assert.False(down.StatusCode);
                 Assert.False(string.IsNullOrEmpty(down.ExceptionMessage));
+                Assert.DoesNotContain(new System.AggregateException().Message, down.ExceptionMessage);
             }
             finally
             {
