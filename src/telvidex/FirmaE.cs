@@ -1,6 +1,7 @@
 using Org.BouncyCastle.X509;
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -9,6 +10,7 @@ using System.Windows.Forms;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.security;
+using wellaDex.Properties;
 
 namespace telvidex
 {
@@ -170,6 +172,7 @@ namespace telvidex
                 {
                     try
                     {
+                        fs.Close();
                         reader.Dispose();
                         stamper.Dispose();
                         File.Delete(ruta);
@@ -184,17 +187,34 @@ namespace telvidex
 
                 Stream fs2 = new FileStream(ficheroPDFfirmado, FileMode.Create);
 
-                PdfStamper stamper2 = PdfStamper.CreateSignature(reader, fs2, '\0', null, true);
+                PdfStamper stamper2 = null;
 
-                PdfSignatureAppearance appearance2 = stamper2.SignatureAppearance;
+                try
+                {
+                    stamper2 = PdfStamper.CreateSignature(reader, fs2, '\0', null, true);
 
-                appearance2.SetVisibleSignature(new Rectangle(llx, lly, urx, ury), reader.NumberOfPages, Guid.NewGuid().ToString());
+                    PdfSignatureAppearance appearance2 = stamper2.SignatureAppearance;
 
-                appearance2.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.NAME_AND_DESCRIPTION;
+                    appearance2.SetVisibleSignature(new Rectangle(llx, lly, urx, ury), reader.NumberOfPages, Guid.NewGuid().ToString());
 
-                Thread.Sleep(2500);
+                    appearance2.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.NAME_AND_DESCRIPTION;
 
-                MakeSignature.SignDetached(appearance2, signatureCert, chain, null, null, null, 0, CryptoStandard.CMS);
+                    Thread.Sleep(2500);
+
+                    MakeSignature.SignDetached(appearance2, signatureCert, chain, null, null, null, 0, CryptoStandard.CMS);
+                }
+                catch (Exception)
+                {
+                    try
+                    {
+                        fs2.Close();
+                        reader.Dispose();
+                        stamper2?.Dispose();
+                    }
+                    catch (Exception) { }
+
+                    throw;
+                }
 
                 reader.Dispose();
                 stamper2.Dispose();
@@ -235,8 +255,10 @@ namespace telvidex
             bool correcto = false;
             try
             {
-                PdfReader reader = new PdfReader(ficheroPDFfirmado);
+                using PdfReader reader = new PdfReader(ficheroPDFfirmado);
                 AcroFields fields = reader.AcroFields;
+                var keystore = new[] { Resources.ec_sectorpublic, Resources.ec_ciutadania, Resources.AV_FNMT_DNIE, Resources.AC_DNIE_001 }
+                    .Select(ca => new X509CertificateParser().ReadCertificate(ca)).ToList();
                 
                 var signatureNames = fields.GetSignatureNames();
                 for (int k = 0; k < signatureNames.Count; ++k)
@@ -249,7 +271,9 @@ namespace telvidex
                    
                     var cal = pkcs7.SignDate;
 
-					correcto = pkcs7.Verify();
+					correcto = (k == 0 || correcto) && pkcs7.Verify()
+                        && CertificateVerification.VerifyCertificates(pkcs7.SignCertificateChain, keystore, null, cal).Count == 0
+                        && ModuloCriptografico.OCSP_validation(new X509Certificate2(pkcs7.SigningCertificate.GetEncoded()), out string respMsg, false, null, null, null) == ModuloCriptografico.OCSPStatus.Good;
                 }
             }
             catch(Exception e)

@@ -72,6 +72,16 @@ namespace iTextSharp.text.pdf
         {
             return pkcs7.Verify();
         }
+
+        public X509Certificate SigningCertificate
+        {
+            get { return pkcs7.SigningCertificate; }
+        }
+
+        public X509Certificate[] SignCertificateChain
+        {
+            get { return pkcs7.SignCertificateChain; }
+        }
     }
 
     public class PdfStamper : IDisposable
@@ -141,6 +151,27 @@ namespace iTextSharp.text.pdf.security
     public enum CryptoStandard
     {
         CMS = CoreSecurity.CryptoStandard.Cms
+    }
+
+    public class VerificationException : Exception
+    {
+        public VerificationException(X509Certificate cert, string message) : base(message) { }
+    }
+
+    public static class CertificateVerification
+    {
+        /// <summary>The failures found: each certificate valid at calendar, and the chain ending at one of keystore.</summary>
+        public static IList<VerificationException> VerifyCertificates(ICollection<X509Certificate> certs, ICollection<X509Certificate> keystore, ICollection<Org.BouncyCastle.X509.X509Crl> crls, DateTime calendar)
+        {
+            object[] fails = Core.PdfPkcs7.VerifyCertificates(new List<X509Certificate>(certs).ToArray(), new List<X509Certificate>(keystore),
+                crls == null ? null : new List<object>(crls).ToArray(), calendar);
+            var result = new List<VerificationException>();
+            if (fails != null)
+            {
+                result.Add(new VerificationException((X509Certificate)fails[0], (string)fails[1]));
+            }
+            return result;
+        }
     }
 
     public static class MakeSignature

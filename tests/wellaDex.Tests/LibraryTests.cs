@@ -29,6 +29,7 @@ namespace wellaDex.Tests
         [Fact]
         public void PdfSignedWithCertificateVerifies()
         {
+            var server = StandIn.Server;
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string origen = Path.Combine(dir, "document.pdf"), destino = Path.Combine(dir, "document_signat.pdf");
@@ -40,6 +41,35 @@ namespace wellaDex.Tests
             Assert.True(new FirmaE().VerificarFirmaPAdES(destino));
             Assert.True(new FirmaE().VerificarFirmaPAdES(Path.Combine(dir, "document_bak.pdf")));
             Assert.Throws<ArgumentException>(() => sign.FirmarPAdES("", destino, "", "", "", 36, 36, 236, 96));
+        }
+
+        [Theory]
+        [InlineData("ANNA SERRA PLA")]
+        [InlineData("MARTA ROCA VIDAL")]
+        public void PdfSignedWithCertificateNotYetValidOrRevokedDoesNotVerify(string commonName)
+        {
+            var server = StandIn.Server;
+            string origen = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf"), destino = origen + ".signat.pdf";
+            WriteOnePagePdf(origen);
+
+            new DigitalSign().FirmarPAdES(origen, destino, "Prova", "Barcelona", "contacte", 36, 36, 236, 96, StandIn.Demo(commonName));
+
+            Assert.False(new FirmaE().VerificarFirmaPAdES(destino));
+        }
+
+        [Fact]
+        public void PdfWithAnUntrustedEarlierSignatureDoesNotVerify()
+        {
+            var server = StandIn.Server;
+            string origen = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf"), primera = origen + ".1.pdf", segunda = origen + ".2.pdf";
+            WriteOnePagePdf(origen);
+            var sign = new DigitalSign();
+
+            sign.FirmarPAdES(origen, primera, "Prova", "Barcelona", "contacte", 36, 36, 236, 96, StandIn.Demo("LLUIS COLL RIUS"));
+            Assert.False(new FirmaE().VerificarFirmaPAdES(primera));
+            sign.FirmarPAdES(primera, segunda, "Prova", "Barcelona", "contacte", 36, 136, 236, 196, StandIn.Demo("JORDI PUIG SOLER"));
+
+            Assert.False(new FirmaE().VerificarFirmaPAdES(segunda));
         }
 
         static void WriteOnePagePdf(string path)
