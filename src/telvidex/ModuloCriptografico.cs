@@ -36,6 +36,9 @@ namespace telvidex
     [DllImport("Winscard.dll", CharSet = CharSet.Ansi)]
     public static extern int SCardGetStatusChange(IntPtr context, uint timeout, ref ModuloCriptografico.ReaderState readerState, uint count);
 
+    [DllImport("Winscard.dll")]
+    public static extern int SCardReleaseContext(IntPtr context);
+
     [DllImport("Winscard.dll", CharSet = CharSet.Ansi)]
     public static extern int SCardListReaders(IntPtr hContext, byte[] mszGroups, byte[] mszReaders, ref uint pcchReaders);
 
@@ -83,15 +86,15 @@ namespace telvidex
             if (cert.Issuer.Contains("IDCat"))
             {
               System.Console.WriteLine("Certificate: " + cert.ToString());
-              CerrarAlmacenCertificados();
+              certStore.Close();
               return cert;
             }
           }
-          CerrarAlmacenCertificados();
+          certStore.Close();
         }
         else
         {
-          CerrarAlmacenCertificados();
+          certStore.Close();
 
         }
 
@@ -182,6 +185,7 @@ namespace telvidex
       // nonzero result, including when no reader exists, throws.
       if (ModuloCriptografico.SCardListReaders(context, mszGroups, null, ref pcchReaders) != 0)
       {
+        ModuloCriptografico.SCardReleaseContext(context);
         throw new DNIeCardNotFoundException("Error en ScardListReaders. Verifiqui l'existència de tarja digital.");
       }
       Byte[] mszReaders = new Byte[pcchReaders];
@@ -205,6 +209,7 @@ namespace telvidex
       readerState.atrLength = 0;
 
       ModuloCriptografico.SCardGetStatusChange(context, 10, ref readerState, 1);
+      ModuloCriptografico.SCardReleaseContext(context);
 
       if (((readerState.EventState & ModuloCriptografico.SmartCardState.Changed) != 0) && ((readerState.EventState & ModuloCriptografico.SmartCardState.Present) != 0))
       {
@@ -237,6 +242,7 @@ namespace telvidex
 
       if (ModuloCriptografico.SCardListReaders(context, mszGroups, null, ref pcchReaders) != 0)
       {
+        ModuloCriptografico.SCardReleaseContext(context);
         throw new DNIeCardNotFoundException("Error en ScardListReaders. Verifiqui l'existència de tarja digital.");
       }
       Byte[] mszReaders = new Byte[pcchReaders];
@@ -256,6 +262,7 @@ namespace telvidex
       readerState.atrLength = 0;
 
       ModuloCriptografico.SCardGetStatusChange(context, 10, ref readerState, 1);
+      ModuloCriptografico.SCardReleaseContext(context);
 
       if (((readerState.EventState & ModuloCriptografico.SmartCardState.Changed) != 0) && ((readerState.EventState & ModuloCriptografico.SmartCardState.Present) != 0) && (ModuloCriptografico.checkDNIeCard(readerState) == 1))
       {
@@ -604,16 +611,17 @@ namespace telvidex
         stream.Write(x, 0, x.Length);
         stream.Close();
 
-        HttpWebResponse httpResp = (HttpWebResponse)httpReq.GetResponse();
+        OcspResp resp;
+        using (HttpWebResponse httpResp = (HttpWebResponse)httpReq.GetResponse())
+        {
+          // Read the response from the server
 
-        // Read the response from the server
+          Stream s = httpResp.GetResponseStream();
 
-        Stream s = httpResp.GetResponseStream();
+          BufferedStream bs = new BufferedStream(s);
 
-        BufferedStream bs = new BufferedStream(s);
-
-        OcspResp resp = new OcspResp(bs);
-        httpResp.Close();
+          resp = new OcspResp(bs);
+        }
 
         // Status 0 is a successful OCSP response; any other status falls through to Invalid.
         if (resp.Status == 0)
@@ -732,15 +740,17 @@ namespace telvidex
         stream.Write(x, 0, x.Length);
         stream.Close();
 
-        HttpWebResponse httpResp = (HttpWebResponse)httpReq.GetResponse();
-        // Read the response from the server
+        OcspResp resp;
+        using (HttpWebResponse httpResp = (HttpWebResponse)httpReq.GetResponse())
+        {
+          // Read the response from the server
 
-        Stream s = httpResp.GetResponseStream();
+          Stream s = httpResp.GetResponseStream();
 
-        BufferedStream bs = new BufferedStream(s);
+          BufferedStream bs = new BufferedStream(s);
 
-        OcspResp resp = new OcspResp(bs);
-        httpResp.Close();
+          resp = new OcspResp(bs);
+        }
 
         if (resp.Status == 0)
         {

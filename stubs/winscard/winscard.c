@@ -29,6 +29,11 @@ int32_t SCardEstablishContext(int32_t scope, void *reserved1, void *reserved2, i
     return 0;
 }
 
+int32_t SCardReleaseContext(intptr_t context)
+{
+    return 0;
+}
+
 int32_t SCardListReaders(intptr_t context, const char *groups, char *list, uint32_t *length)
 {
     if (list != NULL) {
