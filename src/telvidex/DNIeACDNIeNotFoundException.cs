@@ -17,7 +17,7 @@ namespace telvidex
         {
         }
 
-        protected DNIeACDNIeNotFoundException(SerializationInfo info, StreamingContext context)
+        protected DNIeACDNIeNotFoundException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }

@@ -19,7 +19,7 @@ namespace telvidex
         {
         }
 
-        protected DNIeCardNotFoundException(SerializationInfo info,StreamingContext context)
+        protected DNIeCardNotFoundException(SerializationInfo info,StreamingContext context) : base(info, context)
         {
         }
     }

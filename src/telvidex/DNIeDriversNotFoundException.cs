@@ -19,7 +19,7 @@ namespace telvidex
         {
         }
 
-        protected DNIeDriversNotFoundException(SerializationInfo info, StreamingContext context)
+        protected DNIeDriversNotFoundException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }

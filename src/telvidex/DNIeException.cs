@@ -18,7 +18,7 @@ namespace telvidex
         {
         }
 
-        protected DNIeException(SerializationInfo info, StreamingContext context)
+        protected DNIeException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }

@@ -18,7 +18,7 @@ namespace telvidex
         public DNIeKeyStoreException(string message, Exception inner) : base(message, inner)
         {
         }
-       protected DNIeKeyStoreException(SerializationInfo info, StreamingContext context)
+       protected DNIeKeyStoreException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }
